@@ -1,0 +1,5 @@
+namespace PrisaRix.TrayApp
+{
+    /// <summary>Standard balloon symbol; same order as H.NotifyIcon.Core.NotificationIcon.</summary>
+    public enum BalloonIcon { None, Info, Warning, Error }
+}
