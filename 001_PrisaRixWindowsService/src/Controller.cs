@@ -102,9 +102,14 @@ namespace PrisaRix.WindowsService
             });
         }
 
+        /// <summary>
+        /// Stores the setting; turning on the automatic check is also passed on to the tray apps.
+        /// </summary>
         public void SetAppSetting(ConfigKey key, int value)
         {
             RegistryHelper.SaveSetting(key, value);
+            if (key == ConfigKey.AutoCheckEnabled && value == 1)
+                Notify(client => client.EnableAutoCheck());
         }
 
         public void SetAppSetting(ConfigKey key, string value)
@@ -274,9 +279,14 @@ namespace PrisaRix.WindowsService
         /// </summary>
         internal void ServiceShuttingDown()
         {
+            Notify(client => client.ServiceShuttingDown());
+        }
+
+        private void Notify(Action<IPrisaRixCallback> callback)
+        {
             lock (_clients)
                 foreach (var client in _clients)
-                    try { client.ServiceShuttingDown(); } catch (Exception) { }
+                    try { callback(client); } catch (Exception ex) { Log.Warn("Could not reach a tray app: " + ex.Message); }
         }
 
         #endregion

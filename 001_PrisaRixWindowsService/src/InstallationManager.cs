@@ -402,6 +402,9 @@ namespace PrisaRix.WindowsService
                 RegistryHelper.SaveSetting(ConfigKey.BiosInstallAttempted, 0);
             }
 
+            //The BIOS installation is over, whatever its result
+            _installationInProgress = false;
+
             //log install so we won't try again.
             Log.InfoFormat("Saving installed BIOS upgrade to settings: {0}", updateInfo.DownloadUrl);
             updateDnrListWithFailure(updateInfo.DownloadUrl);
@@ -1093,6 +1096,10 @@ namespace PrisaRix.WindowsService
                 UpdateInfo = updateInfo;
             }
             public UpdateInfo UpdateInfo { get; private set; }
+
+            //Jobs for the same package are equal, so the queue can tell a package is already in it
+            public override bool Equals(object obj) { return (obj as InstallJob)?.UpdateInfo.PackageId == UpdateInfo.PackageId; }
+            public override int GetHashCode() { return UpdateInfo.PackageId.GetHashCode(); }
         }
     }
 }

@@ -16,6 +16,7 @@ static class Program
             Console.WriteLine(a[1] + "|" + a[3] + "|" + a[2] + "|" + log);
             return 0;
         }
+        if (a.Contains("--slow")) System.Threading.Thread.Sleep(15000);
         int code = 0;
         foreach (var s in a) if (int.TryParse(s, out code)) break;
         var line = me + " " + string.Join(" ", a) + " => " + code + Environment.NewLine;

@@ -88,5 +88,22 @@ namespace PrisaRix.Tests
             Assert.IsNull(Find(again, "NET01"));
             Assert.IsNotNull(Find(again, "AUD01"));
         }
+
+        [Test, Order(2)]
+        public void SettingsAndCancelReachTheService()
+        {
+            var autoCheckEnabled = new System.Threading.ManualResetEventSlim();
+            PrisaRixWcfClient.OnEnableAutoCheckCallback += autoCheckEnabled.Set;
+
+            PrisaRixWcfClient.SetAppSetting(ConfigKey.AutoCheckEnabled, 1);
+            PrisaRixWcfClient.SetAppSetting(ConfigKey.UpdatesFromLastPoll, "AUD01_");
+
+            Assert.AreEqual(1, RegistryHelper.GetSetting(ConfigKey.AutoCheckEnabled, 0));
+            Assert.AreEqual("AUD01_", RegistryHelper.GetSetting(ConfigKey.UpdatesFromLastPoll, ""));
+            Assert.IsTrue(autoCheckEnabled.Wait(10000));
+
+            PrisaRixWcfClient.CancelDownloads();
+            WaitFor(AppState.OperationCanceled);
+        }
     }
 }
