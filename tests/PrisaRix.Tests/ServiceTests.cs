@@ -43,6 +43,7 @@ namespace PrisaRix.Tests
         public void StopService()
         {
             _service.Stop();
+            RegistryHelper.SaveSetting(ConfigKey.CatalogUrl, ConfigDefault.CatalogUrl);
         }
 
         private AppStateData WaitFor(AppState appState)
