@@ -29,6 +29,8 @@ namespace DawsClient
 
     public static class DawsEventClient
     {
+        private static readonly object SyncRoot = new object();
+
         /// <summary>
         /// File the stand-in appends each event to, one tab-separated line per event.
         /// </summary>
@@ -40,7 +42,7 @@ namespace DawsClient
             Directory.CreateDirectory(Path.GetDirectoryName(EventLogPath));
             var line = string.Join("\t", DateTime.Now.ToString("s"), source, evt.EventType, evt.ExitCode,
                 evt.AdditionalData1, evt.ItemName, evt.Url, evt.Filename, evt.FileSize, evt.FileVersion, evt.EventTrackingCode);
-            lock (EventLogPath)
+            lock (SyncRoot)
                 File.AppendAllText(EventLogPath, line + Environment.NewLine);
         }
     }

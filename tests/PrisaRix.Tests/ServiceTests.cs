@@ -23,15 +23,13 @@ namespace PrisaRix.Tests
             public new void Stop() { OnStop(); }
         }
 
-        private static readonly string ServiceFolder = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory,
-            "../../../../../001_PrisaRixWindowsService/bin/Debug/net48"));
         private readonly BlockingCollection<AppStateData> _pushes = new BlockingCollection<AppStateData>();
         private ServiceHost _service;
 
         [OneTimeSetUp]
         public void StartServiceAndConnect()
         {
-            RegistryHelper.SaveSetting(ConfigKey.CatalogUrl, new Uri(Path.Combine(ServiceFolder, "catalog/catalog.xml")).AbsoluteUri);
+            RegistryHelper.SaveSetting(ConfigKey.CatalogUrl, new Uri(Path.Combine(InstallationManagerTests.CatalogFolder, "catalog.xml")).AbsoluteUri);
             State.Default.SuccessfulDUPInstalls.FailedInstalls.Clear();
             _service = new ServiceHost();
             _service.Start();
