@@ -103,13 +103,22 @@ namespace PrisaRix.WindowsService
         }
 
         /// <summary>
-        /// Stores the setting; turning on the automatic check is also passed on to the tray apps.
+        /// Stores the setting; turning on the automatic check is also passed on to the other tray apps.
         /// </summary>
         public void SetAppSetting(ConfigKey key, int value)
         {
             RegistryHelper.SaveSetting(key, value);
             if (key == ConfigKey.AutoCheckEnabled && value == 1)
-                Notify(client => client.EnableAutoCheck());
+            {
+                // The caller is told apart by its session: its callback channel, asked for again,
+                // need not be the object Initialize stored.
+                var callerSessionId = OperationContext.Current.SessionId;
+                Notify(client =>
+                {
+                    if (((IContextChannel)client).SessionId != callerSessionId)
+                        client.EnableAutoCheck();
+                });
+            }
         }
 
         public void SetAppSetting(ConfigKey key, string value)
@@ -286,7 +295,16 @@ namespace PrisaRix.WindowsService
         {
             lock (_clients)
                 foreach (var client in _clients)
-                    try { callback(client); } catch (Exception ex) { Log.Warn("Could not reach a tray app: " + ex.Message); }
+                {
+                    try
+                    {
+                        callback(client);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Warn("Could not reach a tray app: " + ex.Message);
+                    }
+                }
         }
 
         #endregion

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Security.Principal;
 using PrisaRix.Core.Drivers.Models.SystemUpdateInfo;
 
@@ -23,8 +22,6 @@ namespace PrisaRix.WindowsService
         bool InstallBIOS(UpdateInfo updateInfo);
         bool InstallUpdate(UpdateInfo updateInfo, out int exitCode);
         WindowsIdentity ClientIdentity { set; }
-        bool RunAppFromService(ProcessStartInfo startInfo, bool waitForExit, out int exitCode);
-        bool RunAppFromServiceWithTimeout(ProcessStartInfo startInfo, int timeOut, out int exitCode);
     }
 
     public class OnInstallEventArgs : EventArgs

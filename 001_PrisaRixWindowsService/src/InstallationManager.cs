@@ -1098,8 +1098,15 @@ namespace PrisaRix.WindowsService
             public UpdateInfo UpdateInfo { get; private set; }
 
             //Jobs for the same package are equal, so the queue can tell a package is already in it
-            public override bool Equals(object obj) { return (obj as InstallJob)?.UpdateInfo.PackageId == UpdateInfo.PackageId; }
-            public override int GetHashCode() { return UpdateInfo.PackageId.GetHashCode(); }
+            public override bool Equals(object obj)
+            {
+                return (obj as InstallJob)?.UpdateInfo.PackageId == UpdateInfo.PackageId;
+            }
+
+            public override int GetHashCode()
+            {
+                return UpdateInfo.PackageId.GetHashCode();
+            }
         }
     }
 }

@@ -14,6 +14,9 @@ namespace PrisaRix.TrayApp
             VersionText.Text = "Version " + Assembly.GetExecutingAssembly().GetName().Version;
         }
 
-        private void Ok_Click(object sender, RoutedEventArgs e) => Close();
+        private void Ok_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
     }
 }

@@ -8,8 +8,14 @@ namespace PrisaRix.TrayApp
     {
         public event Action OnRebootLaterClicked;
 
-        public ToasterAllDone() => InitializeComponent();
+        public ToasterAllDone()
+        {
+            InitializeComponent();
+        }
 
-        private void Later_Click(object sender, RoutedEventArgs e) => CloseAnd(OnRebootLaterClicked);
+        private void Later_Click(object sender, RoutedEventArgs e)
+        {
+            CloseAnd(OnRebootLaterClicked);
+        }
     }
 }

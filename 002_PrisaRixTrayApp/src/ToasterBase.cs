@@ -15,9 +15,41 @@ namespace PrisaRix.TrayApp
         public static readonly DependencyProperty MessageProperty = DependencyProperty.Register(nameof(Message), typeof(string), typeof(ToasterBase));
 
         /// <summary>Pack URI of the header image.</summary>
-        public string BalloonIcon { get => (string)GetValue(BalloonIconProperty); set => SetValue(BalloonIconProperty, value); }
-        public string BalloonTitle { get => (string)GetValue(BalloonTitleProperty); set => SetValue(BalloonTitleProperty, value); }
-        public string Message { get => (string)GetValue(MessageProperty); set => SetValue(MessageProperty, value); }
+        public string BalloonIcon
+        {
+            get
+            {
+                return (string)GetValue(BalloonIconProperty);
+            }
+            set
+            {
+                SetValue(BalloonIconProperty, value);
+            }
+        }
+
+        public string BalloonTitle
+        {
+            get
+            {
+                return (string)GetValue(BalloonTitleProperty);
+            }
+            set
+            {
+                SetValue(BalloonTitleProperty, value);
+            }
+        }
+
+        public string Message
+        {
+            get
+            {
+                return (string)GetValue(MessageProperty);
+            }
+            set
+            {
+                SetValue(MessageProperty, value);
+            }
+        }
 
         /// <summary>Closes the balloon, then runs the button's action.</summary>
         protected void CloseAnd(Action clicked)

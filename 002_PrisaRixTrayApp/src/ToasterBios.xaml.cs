@@ -9,9 +9,19 @@ namespace PrisaRix.TrayApp
         public event Action OnUpdateBiosNowClicked;
         public event Action OnUpdateBiosLaterClicked;
 
-        public ToasterBios() => InitializeComponent();
+        public ToasterBios()
+        {
+            InitializeComponent();
+        }
 
-        private void Now_Click(object sender, RoutedEventArgs e) => CloseAnd(OnUpdateBiosNowClicked);
-        private void Later_Click(object sender, RoutedEventArgs e) => CloseAnd(OnUpdateBiosLaterClicked);
+        private void Now_Click(object sender, RoutedEventArgs e)
+        {
+            CloseAnd(OnUpdateBiosNowClicked);
+        }
+
+        private void Later_Click(object sender, RoutedEventArgs e)
+        {
+            CloseAnd(OnUpdateBiosLaterClicked);
+        }
     }
 }

@@ -16,9 +16,19 @@ namespace PrisaRix.TrayApp
 
         public List<Update> Updates { private get; set; }
 
-        public ToasterUpdatesReady() => InitializeComponent();
+        public ToasterUpdatesReady()
+        {
+            InitializeComponent();
+        }
 
-        private void Update_Click(object sender, RoutedEventArgs e) => CloseAnd(() => OnUpdateClicked?.Invoke(Updates));
-        private void Cancel_Click(object sender, RoutedEventArgs e) => CloseAnd(OnCancelClicked);
+        private void Update_Click(object sender, RoutedEventArgs e)
+        {
+            CloseAnd(() => OnUpdateClicked?.Invoke(Updates));
+        }
+
+        private void Cancel_Click(object sender, RoutedEventArgs e)
+        {
+            CloseAnd(OnCancelClicked);
+        }
     }
 }

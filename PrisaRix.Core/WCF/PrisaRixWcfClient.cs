@@ -79,14 +79,45 @@ namespace PrisaRix.Core.WCF
             ((ICommunicationObject)_service).Close();
         }
 
-        public static void RequestState() { _service.RequestState(); }
-        public static void PollForUpdates() { _service.PollForUpdates(); }
-        public static void Download(List<Update> updates) { _service.Download(updates); }
-        public static void CancelDownloads() { _service.CancelDownloads(); }
-        public static void Install(List<Update> updates) { _service.Install(updates); }
-        public static void InstallBios(List<Update> updates) { _service.InstallBios(updates); }
-        public static void SetAppSetting(ConfigKey key, int value) { _service.SetAppSetting(key, value); }
-        public static void SetAppSetting(ConfigKey key, string value) { _service.SetAppSetting(key, value); }
+        public static void RequestState()
+        {
+            _service.RequestState();
+        }
+
+        public static void PollForUpdates()
+        {
+            _service.PollForUpdates();
+        }
+
+        public static void Download(List<Update> updates)
+        {
+            _service.Download(updates);
+        }
+
+        public static void CancelDownloads()
+        {
+            _service.CancelDownloads();
+        }
+
+        public static void Install(List<Update> updates)
+        {
+            _service.Install(updates);
+        }
+
+        public static void InstallBios(List<Update> updates)
+        {
+            _service.InstallBios(updates);
+        }
+
+        public static void SetAppSetting(ConfigKey key, int value)
+        {
+            _service.SetAppSetting(key, value);
+        }
+
+        public static void SetAppSetting(ConfigKey key, string value)
+        {
+            _service.SetAppSetting(key, value);
+        }
 
         public void SetAppStateData(AppStateData appStateData)
         {
@@ -95,10 +126,29 @@ namespace PrisaRix.Core.WCF
             OnSetAppStateData?.Invoke(appStateData);
         }
 
-        public void InitializeComplete(string supported) { OnInitializeComplete?.Invoke(supported); }
-        public bool PingTrayApp(string pingStr) { return OnPingTrayApp != null && OnPingTrayApp(pingStr); }
-        public void EnableAutoCheck() { OnEnableAutoCheckCallback?.Invoke(); }
-        public void ServiceShuttingDown() { OnServiceShuttingDown?.Invoke(); }
-        public void AboutToUpgrade() { OnAboutToUpgrade?.Invoke(); }
+        public void InitializeComplete(string supported)
+        {
+            OnInitializeComplete?.Invoke(supported);
+        }
+
+        public bool PingTrayApp(string pingStr)
+        {
+            return OnPingTrayApp != null && OnPingTrayApp(pingStr);
+        }
+
+        public void EnableAutoCheck()
+        {
+            OnEnableAutoCheckCallback?.Invoke();
+        }
+
+        public void ServiceShuttingDown()
+        {
+            OnServiceShuttingDown?.Invoke();
+        }
+
+        public void AboutToUpgrade()
+        {
+            OnAboutToUpgrade?.Invoke();
+        }
     }
 }

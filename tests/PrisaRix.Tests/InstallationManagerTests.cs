@@ -124,6 +124,7 @@ namespace PrisaRix.Tests
             Assert.AreEqual(2, RegistryHelper.GetSetting(ConfigKey.BiosInstallAttempts, 0));
             Assert.AreEqual(1, RegistryHelper.GetSetting(ConfigKey.BiosInstallAttempted, 0));
             Assert.AreEqual(reboots + 1, System.IO.File.ReadAllLines(Win32Helper.RebootLogPath).Length);
+            Assert.IsFalse(InstallationManager.Instance.InstallationInProgress);
         }
 
         [Test]

@@ -91,18 +91,21 @@ namespace PrisaRix.Tests
         [Test, Order(2)]
         public void SettingsAndCancelReachTheService()
         {
-            var autoCheckEnabled = new System.Threading.ManualResetEventSlim();
-            PrisaRixWcfClient.OnEnableAutoCheckCallback += autoCheckEnabled.Set;
+            var autoCheckCallbacks = new System.Threading.SemaphoreSlim(0);
+            PrisaRixWcfClient.OnEnableAutoCheckCallback += () => autoCheckCallbacks.Release();
+            // The static calls now go through this second tray's connection.
+            new PrisaRixWcfClient().Initialize();
 
             PrisaRixWcfClient.SetAppSetting(ConfigKey.AutoCheckEnabled, 1);
             PrisaRixWcfClient.SetAppSetting(ConfigKey.UpdatesFromLastPoll, "AUD01_");
 
             Assert.AreEqual(1, RegistryHelper.GetSetting(ConfigKey.AutoCheckEnabled, 0));
             Assert.AreEqual("AUD01_", RegistryHelper.GetSetting(ConfigKey.UpdatesFromLastPoll, ""));
-            Assert.IsTrue(autoCheckEnabled.Wait(10000));
+            Assert.IsTrue(autoCheckCallbacks.Wait(10000), "The first tray was not told");
 
             PrisaRixWcfClient.CancelDownloads();
             WaitFor(AppState.OperationCanceled);
+            Assert.AreEqual(0, autoCheckCallbacks.CurrentCount, "The tray that asked was told too");
         }
     }
 }
