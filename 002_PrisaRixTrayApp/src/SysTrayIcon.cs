@@ -1,4 +1,6 @@
 using System;
+using System.Windows.Controls;
+using System.Windows.Data;
 using H.NotifyIcon;
 using H.NotifyIcon.Core;
 
@@ -10,11 +12,29 @@ namespace PrisaRix.TrayApp
     /// </summary>
     public class SysTrayIcon : TaskbarIcon
     {
-        /// <summary>Icon shown in the tray; may be set from any thread.</summary>
+        /// <summary>
+        /// Creates the icon at once, not when the window is loaded, so MainWindow's constructor can
+        /// show its intro balloon. The tooltip shows ToolTipText, which MainWindow fills in from
+        /// PreviewTrayToolTipOpen; the library raises that event only when a TrayToolTip is set.
+        /// </summary>
+        public SysTrayIcon()
+        {
+            ForceCreate(false);
+            var toolTip = new ToolTip();
+            toolTip.SetBinding(ContentControl.ContentProperty, new Binding(nameof(ToolTipText)) { Source = this });
+            TrayToolTip = toolTip;
+        }
+
+        /// <summary>
+        /// Icon shown in the tray; may be set from any thread. MainWindow reuses its icons, so the
+        /// previous one is not disposed, as setting the base Icon would do.
+        /// </summary>
         public new System.Drawing.Icon Icon
         {
-            get => base.Icon;
-            set => OnUi(() => base.Icon = value);
+            set
+            {
+                OnUi(() => UpdateIcon(value));
+            }
         }
 
         /// <summary>Shows a standard balloon with the given symbol.</summary>

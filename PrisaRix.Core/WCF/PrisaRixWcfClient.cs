@@ -7,9 +7,10 @@ namespace PrisaRix.Core.WCF
 {
     /// <summary>
     /// The tray app's duplex connection to the service. Calls go out through the static methods;
-    /// the service's pushes arrive as the static events.
+    /// the service's pushes arrive as the static events, one at a time and in order; a call to the
+    /// service made while handling one lets the next in (Reentrant).
     /// </summary>
-    [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
+    [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Reentrant, UseSynchronizationContext = false)]
     public class PrisaRixWcfClient : IPrisaRixCallback
     {
         private static readonly log4net.ILog Log = Logging.GetClientLogger();
