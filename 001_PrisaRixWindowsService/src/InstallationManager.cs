@@ -336,7 +336,7 @@ namespace PrisaRix.WindowsService
                     try
                     {
                         quotedFilename = (filename.Contains(" ") ? "\"" + filename + "\"" : filename);
-                        oStreamWriter.WriteLine(filename);
+                        oStreamWriter.WriteLine(quotedFilename);
                         oStreamWriter.Close();
                     }
                     finally
@@ -405,11 +405,19 @@ namespace PrisaRix.WindowsService
             //The BIOS installation is over, whatever its result
             _installationInProgress = false;
 
-            //log install so we won't try again.
-            Log.InfoFormat("Saving installed BIOS upgrade to settings: {0}", updateInfo.DownloadUrl);
-            updateDnrListWithFailure(updateInfo.DownloadUrl);
-            Thread.Sleep(10000);
-            Win32Helper.RebootMachine();
+            if (retVal)
+            {
+                //log install so we won't try again.
+                Log.InfoFormat("Saving installed BIOS upgrade to settings: {0}", updateInfo.DownloadUrl);
+                updateDnrListWithSuccess(updateInfo.DownloadUrl);
+                Thread.Sleep(10000);
+                Win32Helper.RebootMachine();
+            }
+            else
+            {
+                Log.InfoFormat("Saving DUP to DNR list: {0}", updateInfo.DownloadUrl);
+                updateDnrListWithFailure(updateInfo.DownloadUrl);
+            }
             return retVal;
         }
 
@@ -602,13 +610,13 @@ namespace PrisaRix.WindowsService
                     {
                         Log.DebugFormat("Deleting {0}", updateInfo.LocalPath);
                         System.IO.File.Delete(updateInfo.LocalPath);
-                        Log.InfoFormat("Saving DUP to DNR list: {0}", updateInfo.RemoteFilePath);
-                        updateDnrListWithFailure(updateInfo.RemoteFilePath);
                     }
                     catch (Exception ex)
                     {
                         Log.InfoFormat("Error deleting {0}: {1}", updateInfo.LocalPath, ex.Message);
                     }
+                    Log.InfoFormat("Saving DUP to DNR list: {0}", updateInfo.RemoteFilePath);
+                    updateDnrListWithFailure(updateInfo.RemoteFilePath);
                     return false;
                 }
 
@@ -651,7 +659,7 @@ namespace PrisaRix.WindowsService
                     try
                     {
                         quotedFilename = (updatePath2.Contains(" ") ? "\"" + updatePath2 + "\"" : updatePath2);
-                        oStreamWriter.WriteLine(updatePath2);
+                        oStreamWriter.WriteLine(quotedFilename);
                         oStreamWriter.Close();
                     }
                     finally
@@ -838,6 +846,10 @@ namespace PrisaRix.WindowsService
 
             using (var myProcess = Process.Start(startInfo))
             {
+                //Read the redirected output so a chatty installer can't fill the pipe and block
+                myProcess.BeginOutputReadLine();
+                myProcess.BeginErrorReadLine();
+
                 if (waitForExit)
                 {
                     myProcess.WaitForExit();
@@ -864,11 +876,13 @@ namespace PrisaRix.WindowsService
             var source = new CancellationTokenSource();
             var token = source.Token;
             timeOut = timeOut * 1000;
-            var itemTask = Task.Factory.StartNew(() => runProcess(startInfo), token);
+            var itemTask = Task.Factory.StartNew(() => runProcess(startInfo, token), token);
 
             // Must wrap your task or the timeout value will bubble up as an exception if the task times out.
             if (!itemTask.Wait(timeOut, token))
             {
+                //Kill the installer that outran the timeout
+                source.Cancel();
                 exitCode = -1;
                 return false;
             }
@@ -877,10 +891,15 @@ namespace PrisaRix.WindowsService
             return exitCode == 0 || exitCode == 3010;
         }
 
-        private int runProcess(ProcessStartInfo startInfo)
+        private int runProcess(ProcessStartInfo startInfo, CancellationToken token)
         {
             using (var myProcess = Process.Start(startInfo))
+            using (token.Register(() => { if (!myProcess.HasExited) myProcess.Kill(); }))
             {
+                //Read the redirected output so a chatty installer can't fill the pipe and block
+                myProcess.BeginOutputReadLine();
+                myProcess.BeginErrorReadLine();
+
                 //Let task wait for timeout
                 //Then successful launch is exit code
                 myProcess.WaitForExit();

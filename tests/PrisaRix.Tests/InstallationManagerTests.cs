@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using DawsClient;
 using NUnit.Framework;
@@ -119,12 +121,49 @@ namespace PrisaRix.Tests
             RegistryHelper.SaveSetting(ConfigKey.BiosInstallAttempts, 1);
             var reboots = System.IO.File.Exists(Win32Helper.RebootLogPath) ? System.IO.File.ReadAllLines(Win32Helper.RebootLogPath).Length : 0;
 
-            Assert.IsTrue(InstallationManager.Instance.InstallBIOS(CopyOfPackage("BIOS_A01.exe", "")));
+            var bios = CopyOfPackage("BIOS_A01.exe", "");
+            Assert.IsTrue(InstallationManager.Instance.InstallBIOS(bios));
 
             Assert.AreEqual(2, RegistryHelper.GetSetting(ConfigKey.BiosInstallAttempts, 0));
             Assert.AreEqual(1, RegistryHelper.GetSetting(ConfigKey.BiosInstallAttempted, 0));
             Assert.AreEqual(reboots + 1, System.IO.File.ReadAllLines(Win32Helper.RebootLogPath).Length);
             Assert.IsFalse(InstallationManager.Instance.InstallationInProgress);
+            Assert.AreEqual(3, DnrAttempts(bios));
+
+            var failing = CopyOfPackage("BIOS_A01.exe", "1");
+            Assert.IsFalse(InstallationManager.Instance.InstallBIOS(failing));
+            Assert.AreEqual(1, DnrAttempts(failing));
+            Assert.AreEqual(reboots + 1, System.IO.File.ReadAllLines(Win32Helper.RebootLogPath).Length);
+        }
+
+        [Test]
+        public void SilentInstallersHaveTheirOutputReadAndAreKilledAtTheTimeout()
+        {
+            int exitCode;
+            var manager = (InstallationManager)InstallationManager.Instance;
+            Func<ProcessStartInfo> chatty = () => new ProcessStartInfo("/bin/sh", "-c \"seq 200000; seq 200000 >&2\"");
+
+            var run = Task.Run(() => manager.RunAppFromService(chatty(), true, out int code));
+            Assert.IsTrue(run.Wait(30000) && run.Result, "A chatty installer blocked on its output");
+            Assert.IsTrue(manager.RunAppFromServiceWithTimeout(chatty(), 30, out exitCode));
+
+            var slow = CopyOfPackage("BIOS_A01.exe", "");
+            Assert.IsFalse(manager.RunAppFromServiceWithTimeout(new ProcessStartInfo(slow.LocalPath, "--slow 0"), 1, out exitCode));
+            Assert.AreEqual(-1, exitCode);
+            Assert.That(() => Directory.GetDirectories("/proc").Any(process => ReadsAs(Path.Combine(process, "cmdline"), slow.LocalPath)),
+                Is.False.After(5000, 100), "The installer still runs after the timeout");
+        }
+
+        private static bool ReadsAs(string file, string text)
+        {
+            try
+            {
+                return System.IO.File.ReadAllText(file).Contains(text);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         [Test]
