@@ -108,7 +108,8 @@ namespace PrisaRix.TrayApp
         private bool _manualCheckForUpdates;
         /// <summary>
         /// Holds package IDs from the previous poll. IsThisNewSetOfUpdates reloads it from the
-        /// registry, and ReadyToInstall rebuilds it from the current updates before saving it back.
+        /// registry, and ReadyToInstall and the WWAN download prompt rebuild it from the current
+        /// updates before saving it back.
         /// </summary>
         private List<string> _updatesFromLastPoll;
 
@@ -144,8 +145,8 @@ namespace PrisaRix.TrayApp
         private DateTime _lastPollingTime = DateTime.MinValue;
 
         /// <summary>
-        /// One-shot timer whose due time is recomputed by SetPollingTimer. It is replaced on every
-        /// reschedule, and the auto-check handlers fire it immediately with Change.
+        /// One-shot timer whose due time is recomputed by SetPollingTimer. It is disposed and
+        /// replaced on every reschedule, and the auto-check handlers fire it immediately with Change.
         /// </summary>
         private Timer _pollingTimer;
 
@@ -308,6 +309,7 @@ namespace PrisaRix.TrayApp
         private void SetPollingTimer()
         {
             Log.Info("Setting polling timer");
+            if (_pollingTimer != null) _pollingTimer.Dispose();
 
             //Calculate number of minutes since last poll.
             DateTime lastPollingTime = (_lastPollingTime == DateTime.MinValue) ? PrisaRixWcfClient.AppStateData.LastPollingTime : _lastPollingTime;
@@ -1485,6 +1487,11 @@ namespace PrisaRix.TrayApp
                         return;
                     }
 
+                    // Saved like the install prompt's IDs, so the next poll can tell a repeat.
+                    _updatesFromLastPoll = new List<string>();
+                    foreach (Update u in updates)
+                        _updatesFromLastPoll.Add(u.PackageId);
+                    SetUpdatesFromLastPollRegistryEntry(_updatesFromLastPoll);
                     ShowUpdatesReadyToDownloadToaster(updates);
                 }
                 else
@@ -1539,8 +1546,7 @@ namespace PrisaRix.TrayApp
         /// <summary>
         /// Runs when the service finishes installing. A BIOS entry takes priority: it raises the
         /// power-checked BIOS prompt, and otherwise any reboot-required result raises the reboot
-        /// prompt. Afterwards it closes the BIOS-installing balloon if that is still marked as
-        /// showing.
+        /// prompt. First it closes the BIOS-installing balloon if that is still marked as showing.
         /// </summary>
         private void UpdatesComplete(List<Update> updates)
         {
@@ -1562,13 +1568,20 @@ namespace PrisaRix.TrayApp
             }
 
 
+            // The three-minute timer from ShowBiosInstallingToaster may already have closed the
+            // balloon; this resets the flags either way.
+            if (_showingBiosInstalling)
+            {
+                _showingBiosInstalling = false;
+                trayIcon.CloseBalloon();
+                ToasterIsShowing = false;
+            }
+
             if (biosInstalled)
             {
                 Log.Info("One of the updates is a BIOS update.  Asking for user permission.");
                 bool lowBattery = Win32Helper.BatteryLifePercent() < 20;
                 bool acPower = Win32Helper.AcPowerStatusOn();
-                // When power is insufficient, the early return also skips the installing-balloon
-                // cleanup at the end of this method.
                 if (lowBattery || !acPower)
                 {
                     MiscUtils.LogEventToDaws(new Event { EventType = EventType.BiosUpdateActionError, AdditionalData1 = getSWBofBIOSUpdate(), ExitCode = lowBattery ? ExitCodes.LowBatteryPercentage : ExitCodes.NoACPowerConnected});
@@ -1587,17 +1600,6 @@ namespace PrisaRix.TrayApp
                 Log.Info("One of the updates requires a reboot; asking user to reboot.");
                 ShowRebootToaster();
             }
-
-
-            // The three-minute timer from ShowBiosInstallingToaster may already have closed the
-            // balloon; this resets the flags either way.
-            if (_showingBiosInstalling)
-            {
-                _showingBiosInstalling = false;
-                trayIcon.CloseBalloon();
-                ToasterIsShowing = false;
-            }
-
         }
 
         #region Update Tray Icon
@@ -1801,6 +1803,9 @@ namespace PrisaRix.TrayApp
                     Log.Debug("This is a new set of updates");
                     ResetDownloadLaterButtonClickCount();
                     _downloadUpdatesReminderInterval = Convert.ToInt64(TimeSpan.FromHours(0).TotalMilliseconds);
+                    // The set is saved here now, so its install prompt won't see it as new.
+                    ResetInstallLaterButtonClickCount();
+                    _installUpdatesReminderInterval = Convert.ToInt64(TimeSpan.FromHours(0).TotalMilliseconds);
                 }
                 else if (GetDownloadLaterClickCount() >= RemindLaterClickLimit)
                 {
@@ -1813,10 +1818,10 @@ namespace PrisaRix.TrayApp
         }
 
         /// <summary>
-        /// Compares the current update package IDs with the set saved after the previous install
-        /// prompt. Any current ID missing from the saved set, or any saved ID missing now, counts
-        /// as new. The field _updatesFromLastPoll is overwritten with the saved set as a side
-        /// effect.
+        /// Compares the current update package IDs with the set saved after the previous download
+        /// or install prompt. Any current ID missing from the saved set, or any saved ID missing
+        /// now, counts as new. The field _updatesFromLastPoll is overwritten with the saved set as
+        /// a side effect.
         /// </summary>
         private bool IsThisNewSetOfUpdates(List<Update> updates)
         {
@@ -2290,6 +2295,7 @@ namespace PrisaRix.TrayApp
         {
             iconAnimationCounter = 0;
             TrayIconAnimationIsActive = true;
+            if (_animationTimer != null) _animationTimer.Dispose();
             // Due time 0 fires the first tick at once, then once every 1000 ms.
             _animationTimer = new Timer(ChangeIconForAnimation, null, 0, 1000);
         }
@@ -2350,7 +2356,7 @@ namespace PrisaRix.TrayApp
             {
                 case PowerModes.Resume:
                     Log.InfoFormat("Setting polling timer due to system resume.");
-                    // This creates a new polling timer; the earlier one is not disposed here.
+                    // This disposes the earlier polling timer and creates a new one.
                     SetPollingTimer();
                     break;
                 case PowerModes.Suspend:
