@@ -141,20 +141,20 @@ namespace PrisaRix.Tests
         {
             int exitCode;
             var manager = (InstallationManager)InstallationManager.Instance;
-            Func<ProcessStartInfo> chatty = () => new ProcessStartInfo("/bin/sh", "-c \"seq 200000; seq 200000 >&2\"");
+            var chatty = new ProcessStartInfo("/bin/sh", "-c \"seq 200000; seq 200000 >&2\"");
 
-            var run = Task.Run(() => manager.RunAppFromService(chatty(), true, out int code));
+            var run = Task.Run(() => manager.RunAppFromService(chatty, true, out int code));
             Assert.IsTrue(run.Wait(30000) && run.Result, "A chatty installer blocked on its output");
-            Assert.IsTrue(manager.RunAppFromServiceWithTimeout(chatty(), 30, out exitCode));
+            Assert.IsTrue(manager.RunAppFromServiceWithTimeout(chatty, 30, out exitCode));
 
             var slow = CopyOfPackage("BIOS_A01.exe", "");
             Assert.IsFalse(manager.RunAppFromServiceWithTimeout(new ProcessStartInfo(slow.LocalPath, "--slow 0"), 1, out exitCode));
             Assert.AreEqual(-1, exitCode);
-            Assert.That(() => Directory.GetDirectories("/proc").Any(process => ReadsAs(Path.Combine(process, "cmdline"), slow.LocalPath)),
+            Assert.That(() => Directory.GetDirectories("/proc").Any(process => FileContains(Path.Combine(process, "cmdline"), slow.LocalPath)),
                 Is.False.After(5000, 100), "The installer still runs after the timeout");
         }
 
-        private static bool ReadsAs(string file, string text)
+        private static bool FileContains(string file, string text)
         {
             try
             {
