@@ -23,7 +23,7 @@ namespace PrisaRix.Tests
     public class InstallationManagerTests
     {
         internal static readonly string CatalogFolder = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory,
-            "../../../../../001_PrisaRixWindowsService/bin/Debug/net48/catalog"));
+            "../../../../../PrisaRix.WindowsService/bin/Debug/net48/catalog"));
 
         private static UpdateInfo CopyOfPackage(string file, string args, string componentType = "Driver")
         {
