@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
@@ -139,7 +138,7 @@ namespace PrisaRix.WindowsService
                 }
                 else
                 {
-                    _pendingInstallations.Enqueue(new InstallJob(updateInfo));
+                    _pendingInstallations.Enqueue(job);
                 }
             }
 
@@ -158,7 +157,6 @@ namespace PrisaRix.WindowsService
         {
             var retVal = true;
             int exitCode = -1;
-            IntPtr pWow64Value = IntPtr.Zero;
 
             //Load path and log filename
             string updatePath = updateInfo.LocalPath;
@@ -331,8 +329,8 @@ namespace PrisaRix.WindowsService
                     //
                     // First write out quoted file name with full path
                     //
-                    string quotedBILFilename = workingFolderPath + "\\" + File.ManualInstallBatchFileName;
-                    var oStreamWriter = new StreamWriter(quotedBILFilename, false, Encoding.ASCII);
+                    string manualInstallBatchFile = workingFolderPath + "\\" + File.ManualInstallBatchFileName;
+                    var oStreamWriter = new StreamWriter(manualInstallBatchFile, false, Encoding.ASCII);
                     try
                     {
                         quotedFilename = (filename.Contains(" ") ? "\"" + filename + "\"" : filename);
@@ -428,7 +426,6 @@ namespace PrisaRix.WindowsService
             bool locallyApplied = false;
             //Set restore point name
             string restorePointName = $"PrisaRix: {updateInfo.DisplayName}";
-            IntPtr pWow64Value = IntPtr.Zero;
 
             exitCode = -1;
 
@@ -448,7 +445,7 @@ namespace PrisaRix.WindowsService
                 {
                    
 
-                    var plugInAdapter = ((PluginAdaptor)updateInfo.PlugInAdapter);
+                    var plugInAdapter = (PluginAdaptor)updateInfo.PlugInAdapter;
 
                     // check to see if downloads failed
                     if (plugInAdapter.downLoadFailed)
@@ -645,7 +642,6 @@ namespace PrisaRix.WindowsService
                 
 
                 //Attempt to install the update
-                var updatePath2 = updateInfo.LocalPath;
 
                 if (!updateInfo.SilentInstall)
                 {
@@ -654,11 +650,11 @@ namespace PrisaRix.WindowsService
                     //
                     // First write out quoted file name with full path
                     //
-                    string quotedBILFilename = workingFolderPath + "\\" + File.ManualInstallBatchFileName;
-                    var oStreamWriter = new StreamWriter(quotedBILFilename, false, Encoding.ASCII);
+                    string manualInstallBatchFile = workingFolderPath + "\\" + File.ManualInstallBatchFileName;
+                    var oStreamWriter = new StreamWriter(manualInstallBatchFile, false, Encoding.ASCII);
                     try
                     {
-                        quotedFilename = (updatePath2.Contains(" ") ? "\"" + updatePath2 + "\"" : updatePath2);
+                        quotedFilename = (updatePath.Contains(" ") ? "\"" + updatePath + "\"" : updatePath);
                         oStreamWriter.WriteLine(quotedFilename);
                         oStreamWriter.Close();
                     }
@@ -669,7 +665,7 @@ namespace PrisaRix.WindowsService
 
                     var startInfo = new ProcessStartInfo
                     {
-                        FileName = updatePath2,
+                        FileName = updatePath,
                         Arguments = string.Empty,
                         WorkingDirectory = workingFolderPath
                     };
@@ -694,7 +690,7 @@ namespace PrisaRix.WindowsService
 
                     var startInfo = new ProcessStartInfo
                     {
-                        FileName = updatePath2,
+                        FileName = updatePath,
                         Arguments = args,
                         WorkingDirectory = workingFolderPath
                     };
@@ -911,13 +907,13 @@ namespace PrisaRix.WindowsService
 
         #region InstallStarted
 
-        private void InvokeInstallStarted(UpdateInfo pnpDevice)
+        private void InvokeInstallStarted(UpdateInfo updateInfo)
         {
             var handler = InstallStarted;
 
             if (handler != null)
             {
-                handler(this, new OnInstallEventArgs(pnpDevice, false));
+                handler(this, new OnInstallEventArgs(updateInfo, false));
             }
 
             _installationInProgress = true;
@@ -927,13 +923,13 @@ namespace PrisaRix.WindowsService
 
         #region InstallCompleted
 
-        private void InvokeInstallCompleted(UpdateInfo pnpDevice, bool isInstalled, int exitCode)
+        private void InvokeInstallCompleted(UpdateInfo updateInfo, bool isInstalled, int exitCode)
         {
             var handler = InstallCompleted;
 
             if (handler != null)
             {
-                handler(this, new OnInstallEventArgs(pnpDevice, isInstalled, exitCode));
+                handler(this, new OnInstallEventArgs(updateInfo, isInstalled, exitCode));
             }
 
             _installationInProgress = false;
@@ -943,13 +939,13 @@ namespace PrisaRix.WindowsService
 
         #region InstallInterrupted
 
-        private void InvokeInstallInterrupted(UpdateInfo pnpDevice)
+        private void InvokeInstallInterrupted(UpdateInfo updateInfo)
         {
             var handler = InstallInterrupted;
 
             if (handler != null)
             {
-                handler(this, new OnInstallEventArgs(pnpDevice, false));
+                handler(this, new OnInstallEventArgs(updateInfo, false));
             }
 
             _installationInProgress = false;
@@ -967,10 +963,9 @@ namespace PrisaRix.WindowsService
 
             foreach (var fail in State.Default.SuccessfulDUPInstalls.FailedInstalls)
             {
-                var currentEntry = fail;
-                if (currentEntry.FileName == filename)
+                if (fail.FileName == filename)
                 {
-                    currentEntry.NumAttempts++;
+                    fail.NumAttempts++;
                     updatedList = true;
                 }
             }
@@ -995,10 +990,9 @@ namespace PrisaRix.WindowsService
 
             foreach (var success in State.Default.SuccessfulDUPInstalls.FailedInstalls)
             {
-                var currentEntry = success;
-                if (currentEntry.FileName == filename)
+                if (success.FileName == filename)
                 {
-                    currentEntry.NumAttempts = 3;
+                    success.NumAttempts = 3;
                     updatedList = true;
                 }
 
@@ -1030,9 +1024,7 @@ namespace PrisaRix.WindowsService
             {
                 //Sleep while we have nothing to do.
                 _threadPing.WaitOne();
-                if (Controller.Instance.AppStateData.AppState != AppState.Installing)
-                { }
-                else
+                if (Controller.Instance.AppStateData.AppState == AppState.Installing)
                 {
                     //Loop while we have pending devices to install.
                     while (true)
