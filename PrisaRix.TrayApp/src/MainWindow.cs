@@ -338,7 +338,7 @@ namespace PrisaRix.TrayApp
             else
             {
                 //If this box is originally factory installed, and today is OobeDate (first startup of DU), check for updates after 60 minutes.
-                var factoryInstalled = RegistryHelper.GetSetting(ConfigKey.OriginallyFactoryInstalled, 0) == 1 ? true : false;
+                var factoryInstalled = RegistryHelper.GetSetting(ConfigKey.OriginallyFactoryInstalled, 0) == 1;
                 // The install type is only logged here; it does not affect the schedule.
                 var applicationInstallType = RegistryHelper.GetSetting(ConfigKey.AppInstallType, 0);
                 // Both dates are compared as yyyyMMdd strings, and "today" is taken in UTC. When
@@ -387,8 +387,7 @@ namespace PrisaRix.TrayApp
         {
             // The delay steps up on each call. If it has reached -1, Timer treats that due time as
             // infinite, so the reminder never fires.
-            var newInterval = getNewUpdatesReminderInterval(_downloadUpdatesReminderInterval);
-            _downloadUpdatesReminderInterval = newInterval;
+            _downloadUpdatesReminderInterval = getNewUpdatesReminderInterval(_downloadUpdatesReminderInterval);
             Log.Info("Setting update download reminder timer to " + (_downloadUpdatesReminderInterval / 3600000).ToString() +
                     " hours from now");
             // The log above divides the delay by 3,600,000 with integer division. A delay of -1
@@ -402,8 +401,7 @@ namespace PrisaRix.TrayApp
         /// </summary>
         private void SetInstallUpdatesReminderTimer()
         {
-            var newInterval = getNewUpdatesReminderInterval(_installUpdatesReminderInterval);
-            _installUpdatesReminderInterval = newInterval;
+            _installUpdatesReminderInterval = getNewUpdatesReminderInterval(_installUpdatesReminderInterval);
             Log.Info("Setting update installation reminder timer to " + (_installUpdatesReminderInterval / 3600000).ToString() +
                     " hours from now ");
             _installUpdatesReminderTimer = new Timer(InstallUpdatesReminderTimerExpired, null, _installUpdatesReminderInterval, -1);
@@ -474,7 +472,7 @@ namespace PrisaRix.TrayApp
 
 
             //Logic to return if this poll was not an expected user initiated poll, and battery is low.
-            if ((obj == null || (string)obj != "User Clicked Menu Item"))
+            if (obj == null || (string)obj != "User Clicked Menu Item")
             {
                 // Any poll other than the menu's sentinel string counts as scheduled. It clears
                 // the manual flag so toaster gating uses the auto-check rules.
@@ -752,10 +750,9 @@ namespace PrisaRix.TrayApp
         private void ResetInstallLaterButtonClickCount()
         {
             // Resetting delegates to SetInstallLaterButtonClickCount with 0.
-            int ResetInstallLaterButtonClickCount = 0;
             try
             {
-                SetInstallLaterButtonClickCount(ResetInstallLaterButtonClickCount);    
+                SetInstallLaterButtonClickCount(0);    
             }
             catch (Exception exception)
             {
@@ -786,26 +783,25 @@ namespace PrisaRix.TrayApp
 
          /// <summary>
          /// The download "later" counterpart of GetInstallLaterClickCount: it creates the key with
-         /// 0 through the service if missing, then reads it, and returns 0 on error. The local
-         /// variable name comes from the install version, but it holds the download count.
+         /// 0 through the service if missing, then reads it, and returns 0 on error.
          /// </summary>
          private int GetDownloadLaterClickCount()
         {
              int defaultValue = 0;
-            int installLaterClickCount = defaultValue;
+            int downloadLaterClickCount = defaultValue;
             try
             {
                 if (!RegistryHelper.SettingExists(ConfigKey.DownloadLaterButtonClickCount))
                 {
                     PrisaRixWcfClient.SetAppSetting(ConfigKey.DownloadLaterButtonClickCount,defaultValue);
                 }
-                installLaterClickCount = RegistryHelper.GetSetting(ConfigKey.DownloadLaterButtonClickCount, defaultValue);
+                downloadLaterClickCount = RegistryHelper.GetSetting(ConfigKey.DownloadLaterButtonClickCount, defaultValue);
             }
             catch (Exception exception)
             {
                 Log.Debug("Error reading/setting DownloadLaterButtonClickCount registry setting : " + exception.ToString());
             }
-            return installLaterClickCount;
+            return downloadLaterClickCount;
         }
 
         /// <summary>
@@ -1043,15 +1039,15 @@ namespace PrisaRix.TrayApp
         /// </summary>
         private string getSWBofBIOSUpdate()
         {
-            string sbwUpdate = string.Empty;
+            string swbUpdate = string.Empty;
             foreach (PrisaRix.Core.WCF.Update ws_Update in PrisaRixWcfClient.AppStateData.Updates)
             {
                 if (ws_Update.Type.ToUpper() == "BIOS")
                 {
-                    sbwUpdate = ws_Update.PackageId;
+                    swbUpdate = ws_Update.PackageId;
                 }
             }
-            return sbwUpdate;
+            return swbUpdate;
         }
         /// <summary>
         /// Runs when the user picks "now" on the BIOS prompt. Power is checked again because time
@@ -1188,21 +1184,21 @@ namespace PrisaRix.TrayApp
 
 
 
-                        ToasterBiosInstalling ukControl = new ToasterBiosInstalling();
+                        ToasterBiosInstalling userControl = new ToasterBiosInstalling();
 
 
 
 
                         if (CyberelUtils.IsCyberel)
                         {
-                            ukControl.BalloonIcon = BalloonIconCyberel;
+                            userControl.BalloonIcon = BalloonIconCyberel;
                         }
                         else
                         {
-                            ukControl.BalloonIcon = BalloonIconDefault;
+                            userControl.BalloonIcon = BalloonIconDefault;
                         }
                         ToasterIsShowing = true;
-                        trayIcon.ShowCustomBalloon(ukControl, PopupAnimation.Slide, null);
+                        trayIcon.ShowCustomBalloon(userControl, PopupAnimation.Slide, null);
 
                         Log.Info("BIOS Installing Toaster will disappear in 3 minutes.");
                         // The timer is not stored elsewhere or disposed here.
@@ -1450,7 +1446,7 @@ namespace PrisaRix.TrayApp
             }
         }
 
-        private void SetInitializeComplete(string Supported)
+        private void SetInitializeComplete(string supported)
         {
         }
 
@@ -1924,14 +1920,12 @@ namespace PrisaRix.TrayApp
             MiscUtils.LogEventToDaws(new Event { EventType = EventType.PreferenceChanged, ItemName = "Enable Auto-check", AdditionalData1 = SysTrayMenuAutoCheck.IsChecked?"On":"Off" });
 
 
-            bool wantSwitchToChecked = SysTrayMenuAutoCheck.IsChecked;
-            bool enabledStateOn = true;
-            bool enabledStateOff = false;
+            bool wasChecked = SysTrayMenuAutoCheck.IsChecked;
 
 
             // Off becomes on: the setting is stored through the service, the menu is checked and a
             // poll starts at once.
-            if (wantSwitchToChecked == enabledStateOff)
+            if (!wasChecked)
             {
                 PrisaRixWcfClient.SetAppSetting(ConfigKey.AutoCheckEnabled, 1);
                 SysTrayMenuAutoCheck.IsChecked = true;
@@ -1939,7 +1933,7 @@ namespace PrisaRix.TrayApp
 
                 _pollingTimer.Change(TimeSpan.FromMilliseconds(0), TimeSpan.FromMilliseconds(-1));
             }
-            else if (wantSwitchToChecked == enabledStateOn)
+            else
             {
                 // Turning auto-check off leaves the polling timer running. Polls continue, but the
                 // gates stop scheduled polls from raising toasters.
@@ -2164,7 +2158,7 @@ namespace PrisaRix.TrayApp
 
             // Closes requested by the service for shutdown or upgrade skip this, because the
             // service side is already going away.
-            if (UserShutdown == true)
+            if (UserShutdown)
                 CloseWcfConnection();
 
             Log.Info("Setting app killer timer...");
