@@ -970,7 +970,7 @@ namespace PrisaRix.WindowsService
                 }
             }
 
-            if (updatedList == false)
+            if (!updatedList)
             {
                 var newFail = new FailedInstallList.FailedInstall();
                 newFail.FileName = filename;
@@ -998,7 +998,7 @@ namespace PrisaRix.WindowsService
 
             }
 
-            if (updatedList == false)
+            if (!updatedList)
             {
                 var newSuccess = new FailedInstallList.FailedInstall();
                 newSuccess.FileName = filename;
